@@ -1,0 +1,65 @@
+using System;
+using System.Runtime.InteropServices;
+using SMath.Math;
+using SMath.Manager;
+
+namespace CppMathLibrary
+{
+    public class owabs : IFunction, IDisposable
+    {
+        private Term info;
+        public static int[] Arguments;
+
+        public virtual TermInfo GetTermInfo(string lang)
+        {
+            ArgumentInfo[] arguments;
+            string description = "the absolute value of the elements of X.";
+            arguments = new ArgumentInfo[1];
+            arguments[0] = new ArgumentInfo(ArgumentSections.Matrix);
+            // Name and type are reused from the term built in the constructor, so the listing
+            // matches that term.
+            return new TermInfo(info.Text, info.Type, description, FunctionSections.Unknown, true, arguments);
+        }
+
+        /// <summary>
+        /// The bool result is marshaled as a single byte.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public virtual bool ExpressionEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result)
+        {
+            return true;
+        }
+
+        public virtual Term Info
+        {
+            get
+            {
+                return info;
+            }
+        }
+
+        public owabs(int childCount)
+        {
+            // childCount becomes the term's argument count; Arguments offers only one.
+            info = new Term("owabs", TermType.Function, childCount);
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            // Skips finalization once disposed explicitly.
+            GC.SuppressFinalize(this);
+        }
+
+        static owabs()
+        {
+            int[] arguments = new int[1];
+            arguments[0] = 1;
+            Arguments = arguments;
+        }
+    }
+}
