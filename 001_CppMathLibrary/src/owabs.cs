@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using SMath.Math;
 using SMath.Manager;
+using SMath.Math.Numeric;
 
 namespace CppMathLibrary
 {
@@ -27,7 +28,27 @@ namespace CppMathLibrary
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual bool ExpressionEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result)
         {
+            // X comes as unevaluated terms: the host evaluates them, and the result goes back as terms.
+            result = Abs(Computation.NumericCalculation(args[0], context)).ToTerms();
             return true;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public virtual bool NumericEvaluation(Term root, TNumber[] args, ref TNumber result)
+        {
+            result = Abs(args[0]);
+            return true;
+        }
+
+        private static TNumber Abs(TNumber x)
+        {
+            if (x.Matrix == null)
+                return new TNumber(Math.Abs(x.Value));
+            double[,] elements = (double[,])x.Matrix.Clone();
+            for (int i = 0; i < elements.GetLength(0); i++)
+                for (int j = 0; j < elements.GetLength(1); j++)
+                    elements[i, j] = Math.Abs(elements[i, j]);
+            return new TNumber(elements);
         }
 
         public virtual Term Info
