@@ -59,11 +59,11 @@ public class PluginTests
         Term[] terms = new Term[0];
         TNumber number = new TNumber(1);
         Term[] one = new TNumber(-1).ToTerms();
-        Term[] notFunction = { new Term("owabs", TermType.Operand, 1) };
+        Term notFunction = new Term("owabs", TermType.Operand, 1);
         Assert.False(plugin.ExpressionEvaluation(Owabs(2), new[] { one, one }, ref context, ref terms));
-        Assert.False(plugin.ExpressionEvaluation(notFunction[0], new[] { one }, ref context, ref terms));
+        Assert.False(plugin.ExpressionEvaluation(notFunction, new[] { one }, ref context, ref terms));
         Assert.False(plugin.NumericEvaluation(Owabs(2), new[] { number, number }, ref number));
-        Assert.False(plugin.NumericEvaluation(notFunction[0], new[] { number }, ref number));
+        Assert.False(plugin.NumericEvaluation(notFunction, new[] { number }, ref number));
         Assert.Empty(terms);
         Assert.Equal(1, number.Value);
     }
