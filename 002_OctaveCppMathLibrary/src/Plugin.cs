@@ -122,7 +122,7 @@ namespace OctaveCppMathLibrary
                 {
                     // Entry names are relative, so they are resolved under DestPath.
                     entryName = Path.Combine(DestPath, entryName);
-                    // An error on one entry is ignored and unpacking continues with the next
+                    // An error on one entry is logged and unpacking continues with the next
                     // entry.
                     try
                     {
@@ -138,18 +138,25 @@ namespace OctaveCppMathLibrary
                         {
                             int size = 2048;
                             var data = new byte[2048];
-                            var fs = File.Create(entryName);
-                            do
+                            using (var fs = File.Create(entryName))
                             {
-                                // Read returns 0 at the end of the current entry. Writing zero
-                                // bytes is harmless, and the loop then stops.
-                                size = (int)zipInType.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, null, zipInStr, new object[] { data, 0, data.Length });
-                                fs.Write(data, 0, size);
-                            } while (size > 0);
-                            fs.Close();
+                                do
+                                {
+                                    // Read returns 0 at the end of the current entry. Writing zero
+                                    // bytes is harmless, and the loop then stops.
+                                    size = (int)zipInType.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, null, zipInStr, new object[] { data, 0, data.Length });
+                                    fs.Write(data, 0, size);
+                                } while (size > 0);
+                            }
                         }
                     }
-                    catch {}
+                    catch (Exception e)
+                    {
+                        // A file that failed part way is deleted, so the next unpack writes it again.
+                        if (isFile && File.Exists(entryName))
+                            File.Delete(entryName);
+                        LogError(string.Concat("[Plugin.Unzip()] ", e.Message));
+                    }
                 }
             }
             // Closing the zip stream also closes the MemoryStream it wraps.
@@ -280,8 +287,9 @@ namespace OctaveCppMathLibrary
                     {
                         retVal = (bool)mgr.InvokeMember("ExpressionEvaluation", BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.Public, null, null, par);
                         // InvokeMember writes ref arguments back into the par array, so the
-                        // updated result must be read from par[3]. Assigning the local alone would
-                        // lose it.
+                        // updated context and result must be read from par[2] and par[3].
+                        // Assigning the locals alone would lose them.
+                        context = (Store)par[2];
                         result = (Term[])par[3];
 
                     }
