@@ -12,9 +12,9 @@ namespace CppMathLibrary
 	internal interface IFunction
 	{
 		[return: MarshalAs(UnmanagedType.U1)]
-		bool ExpressionEvaluation(Term p0, Term[][] p1, ref Store p2, ref Term[] p3);
+		bool ExpressionEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result);
 		[return: MarshalAs(UnmanagedType.U1)]
-		bool NumericEvaluation(Term p0, TNumber[] p1, ref TNumber p2);
+		bool NumericEvaluation(Term root, TNumber[] args, ref TNumber result);
 		TermInfo GetTermInfo(string lang);
 		Term Info
 		{
