@@ -41,11 +41,9 @@ namespace CppMathLibrary
             functions = new List<IFunction>();
             // Reset first so a failed scan leaves an empty array rather than the previous set.
             TermsHandled = new TermInfo[0];
-            List<TermInfo> list = new List<TermInfo>();
-            Type[] types = Assembly.GetExecutingAssembly().GetTypes();
-            for (int i = 0; i < types.Length; i++)
+            List<TermInfo> termInfos = new List<TermInfo>();
+            foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
             {
-                Type type = types[i];
                 // Interfaces and abstract types pass IsClass but cannot be created; only concrete
                 // classes exposing Arguments are expected here.
                 if (type.IsClass && typeof(IFunction).IsAssignableFrom(type))
@@ -55,26 +53,23 @@ namespace CppMathLibrary
                     FieldInfo field = type.GetField("Arguments", BindingFlags.Static | BindingFlags.Public | BindingFlags.GetField);
                     if (field != null)
                     {
-                        int[] array = (int[])field.GetValue(null);
-                        for (int j = 0; j < array.Length; j++)
+                        int[] argumentCounts = (int[])field.GetValue(null);
+                        foreach (int argumentCount in argumentCounts)
                         {
                             // Each type needs a public constructor taking one int; a value of {1,
                             // 2} yields two instances of the same type.
-                            functions.Add((IFunction)Activator.CreateInstance(type, new object[]
-							{
-								array[j]
-							}));
+                            functions.Add((IFunction)Activator.CreateInstance(type, new object[] { argumentCount }));
                         }
                     }
                 }
             }
-            foreach (IFunction current in functions)
+            foreach (IFunction function in functions)
             {
                 // Term info is taken in the host's current language at load time and is not
                 // refreshed if it changes.
-                list.Add(current.GetTermInfo(GlobalParams.CurLang3Letter));
+                termInfos.Add(function.GetTermInfo(GlobalParams.CurLang3Letter));
             }
-            TermsHandled = list.ToArray();
+            TermsHandled = termInfos.ToArray();
         }
         public static void LogInfo(string s)
         {
@@ -90,13 +85,13 @@ namespace CppMathLibrary
             {
                 return false;
             }
-            foreach (IFunction current in functions)
+            foreach (IFunction function in functions)
             {
                 // First match wins, so two instances whose Info compare equal leave the later one
                 // unreachable.
-                if (current.Info.Equals(expr))
+                if (function.Info.Equals(expr))
                 {
-                    return current.ExpressionEvaluation(expr, args, ref store, ref terms);
+                    return function.ExpressionEvaluation(expr, args, ref store, ref terms);
                 }
             }
             return false;
@@ -108,11 +103,11 @@ namespace CppMathLibrary
             {
                 return false;
             }
-            foreach (IFunction current in functions)
+            foreach (IFunction function in functions)
             {
-                if (current.Info.Equals(expr))
+                if (function.Info.Equals(expr))
                 {
-                    return current.NumericEvaluation(expr, args, ref result);
+                    return function.NumericEvaluation(expr, args, ref result);
                 }
             }
             return false;
