@@ -33,7 +33,7 @@ namespace CppMathLibrary
         {
             get
             {
-                return Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "log.txt");
+                return Path.Combine(Path.GetDirectoryName(AssemblyPath), "log.txt");
             }
         }
         public static void Initialize()
@@ -75,7 +75,7 @@ namespace CppMathLibrary
         {
 			// Appends with date and time, e.g. "date time message" plus newline; the directory
 			// must be writable or this throws.
-			File.AppendAllText(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "log.txt"), String.Format("{0} {1} {2}{3}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), s, Environment.NewLine), Encoding.UTF8);
+			File.AppendAllText(LogFile, String.Format("{0} {1} {2}{3}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), s, Environment.NewLine), Encoding.UTF8);
         }
 		
         [return: MarshalAs(UnmanagedType.U1)]
