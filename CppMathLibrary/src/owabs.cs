@@ -13,10 +13,8 @@ namespace CppMathLibrary
 
         public virtual TermInfo GetTermInfo(string lang)
         {
-            ArgumentInfo[] arguments;
             string description = "the absolute value of the elements of X.";
-            arguments = new ArgumentInfo[1];
-            arguments[0] = new ArgumentInfo(ArgumentSections.Matrix);
+            ArgumentInfo[] arguments = new ArgumentInfo[] { new ArgumentInfo(ArgumentSections.Matrix) };
             // Name and type are reused from the term built in the constructor, so the listing
             // matches that term.
             return new TermInfo(info.Text, info.Type, description, FunctionSections.Unknown, true, arguments);
@@ -78,9 +76,7 @@ namespace CppMathLibrary
 
         static owabs()
         {
-            int[] arguments = new int[1];
-            arguments[0] = 1;
-            Arguments = arguments;
+            Arguments = new int[] { 1 };
         }
     }
 }
